@@ -53,6 +53,8 @@ namespace CydeVo
         /// Initialize the video creator (create command line args string for ffmpeg)
         public void Initialize(string fileName)
         {
+            // ffmpeg runs in its own folder: give it the file that is meant here
+            fileName = Path.GetFullPath(fileName);
             if (File.Exists(fileName))
             {
                 File.Delete(fileName);
@@ -67,7 +69,7 @@ namespace CydeVo
             var commandLineArgs = CommandLineArgumentCreator.MakeCommandLineArgs(Settings, fileName);
 
             // Check if ffmpeg.exe exists
-            string ffmpegExeLocation = AppDomain.CurrentDomain.BaseDirectory + "\\ffmpeg.exe";
+            string ffmpegExeLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe");
             if (!File.Exists(ffmpegExeLocation))
             {
                 throw new VideoCreatorException("FFmpeg.exe not found!");

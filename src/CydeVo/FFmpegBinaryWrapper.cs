@@ -88,8 +88,17 @@ namespace CydeVo
             }
 
             // write data
-            ffmpegProcess.StandardInput.BaseStream.Write(buf, offset, count);
-            ffmpegProcess.StandardInput.BaseStream.Flush();
+            try
+            {
+                ffmpegProcess.StandardInput.BaseStream.Write(buf, offset, count);
+                ffmpegProcess.StandardInput.BaseStream.Flush();
+            }
+            catch (IOException)
+            {
+                // ffmpeg has closed its input while we wrote: report its own error
+                Wait();
+                throw;
+            }
         }
 
         /// Stop writing to the process.
