@@ -23,6 +23,7 @@ namespace CydeVo.Tests
 
         public void Dispose()
         {
+            Environment.CurrentDirectory = Path.GetTempPath();
             Directory.Delete(dir, true);
         }
 
