@@ -184,8 +184,13 @@ namespace CydeVo
             // SIDENOTE: This is exceptionally fast compared to e.g. saving bitmap to memory as
             // png and then take the bytes from memory to e.g. write them to a file.
             BitmapData bitmapData = bm.LockBits(new Rectangle(0, 0, bm.Width, bm.Height), ImageLockMode.ReadOnly, bm.PixelFormat);
-            byte[] rgbValues = new byte[bitmapData.Stride * bm.Height];
-            Marshal.Copy(bitmapData.Scan0, rgbValues, 0, rgbValues.Length);
+            // Rows are copied one by one: ffmpeg expects them without the padding at the end of each row
+            int rowLength = bm.Width * Image.GetPixelFormatSize(bm.PixelFormat) / 8;
+            byte[] rgbValues = new byte[rowLength * bm.Height];
+            for (int row = 0; row < bm.Height; row++)
+            {
+                Marshal.Copy(bitmapData.Scan0 + row * bitmapData.Stride, rgbValues, row * rowLength, rowLength);
+            }
             bm.UnlockBits(bitmapData);
 
             // If desired, repeat the written data several times (repeat count)
@@ -216,7 +221,7 @@ namespace CydeVo
                 throw new VideoCreatorException("New Bitmap size has to be positive");
             }
 
-            using (Bitmap bmResized = new Bitmap(newSize.Width, newSize.Height))
+            using (Bitmap bmResized = new Bitmap(newSize.Width, newSize.Height, Settings.PixelFormat))
             {
                 using (Graphics g = Graphics.FromImage(bmResized))
                 {
@@ -255,7 +260,7 @@ namespace CydeVo
                 throw new VideoCreatorException("New Bitmap size has to be positive");
             }
 
-            using (Bitmap bmResized = new Bitmap(newSize.Width, newSize.Height))
+            using (Bitmap bmResized = new Bitmap(newSize.Width, newSize.Height, Settings.PixelFormat))
             {
                 using (Graphics g = Graphics.FromImage(bmResized))
                 {

@@ -70,10 +70,10 @@ namespace CydeVo.Tests
             return Run("ffmpeg", "-i \"" + file + "\" -f rawvideo -pix_fmt rgb24 -");
         }
 
-        /// Red, green and blue of a pixel in the decoded frames of a 160x120 video
-        private static int[] Pixel(byte[] frames, int frame, int x, int y)
+        /// Red, green and blue of a pixel in the decoded frames of a 120 rows high video
+        private static int[] Pixel(byte[] frames, int frame, int x, int y, int width = 160)
         {
-            int at = (frame * 120 * 160 + y * 160 + x) * 3;
+            int at = (frame * 120 * width + y * width + x) * 3;
             return new int[] { frames[at], frames[at + 1], frames[at + 2] };
         }
 
@@ -145,43 +145,51 @@ namespace CydeVo.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => creator.Initialize(file));
         }
 
-        [Fact]
-        public void AddScalesLargerBitmapDown()
+        [Theory]
+        [InlineData(PixelFormat.Format32bppArgb, 160)]
+        [InlineData(PixelFormat.Format24bppRgb, 162)]
+        public void AddScalesLargerBitmapDown(PixelFormat pixelFormat, int width)
         {
             string file = Path.Combine(dir, "out.avi");
             var creator = NewCreator();
+            creator.Settings.PixelFormat = pixelFormat;
+            creator.Settings.OutputSize = new Size(width, 120);
             creator.Initialize(file);
             creator.Start();
-            using (var bm = new Bitmap(320, 240))
+            using (var bm = new Bitmap(width * 2, 240))
             using (Graphics g = Graphics.FromImage(bm))
             {
-                g.FillRectangle(Brushes.Blue, 0, 0, 160, 240);
-                g.FillRectangle(Brushes.Lime, 160, 0, 160, 240);
+                g.FillRectangle(Brushes.Blue, 0, 0, width, 240);
+                g.FillRectangle(Brushes.Lime, width, 0, width, 240);
                 creator.Add(bm, creator.Settings.OutputSize);
                 creator.Add(bm, creator.Settings.OutputSize);
                 Assert.Throws<VideoCreator.VideoCreatorException>(() => creator.Add(bm, new Size(0, 120)));
             }
             creator.Stop();
 
-            Assert.Equal("mjpeg,160,120,2", Probe(file));
+            // 24bpp rows of 162 pixels are padded in memory: the padding must not reach ffmpeg
+            Assert.Equal("mjpeg," + width + ",120,2", Probe(file));
             byte[] frames = Decode(file);
-            int[] left = Pixel(frames, 1, 40, 60);
-            int[] right = Pixel(frames, 1, 120, 60);
+            int[] left = Pixel(frames, 1, 40, 110, width);
+            int[] right = Pixel(frames, 1, 120, 110, width);
             Assert.True(left[2] > 200 && left[0] < 50 && left[1] < 50, string.Join(",", left));
             Assert.True(right[1] > 200 && right[0] < 50 && right[2] < 50, string.Join(",", right));
         }
 
-        [Fact]
-        public void AddDrawsTextInSettingsFontAndColor()
+        [Theory]
+        [InlineData(PixelFormat.Format32bppArgb)]
+        [InlineData(PixelFormat.Format24bppRgb)]
+        public void AddDrawsTextInSettingsFontAndColor(PixelFormat pixelFormat)
         {
             string file = Path.Combine(dir, "out.avi");
             var creator = NewCreator();
+            creator.Settings.PixelFormat = pixelFormat;
             creator.Settings.TextColor = Color.Red;
             creator.Settings.Font = new Font(FontFamily.GenericSansSerif, 40);
             creator.Initialize(file);
             creator.Start();
-            using (Bitmap bm = Frame(255))
-            using (Bitmap large = Frame(255, PixelFormat.Format32bppArgb, 320, 240))
+            using (Bitmap bm = Frame(255, pixelFormat))
+            using (Bitmap large = Frame(255, pixelFormat, 320, 240))
             {
                 creator.Add(bm, "XX", new Point(80, 0));
                 creator.Add(large, creator.Settings.OutputSize, "XX", new Point(80, 0));
