@@ -80,25 +80,25 @@ namespace CydeVo
         public static List<System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>>
             GetWin10CompatibleCombinations(bool videoAppCompatibleOnly = false)
         {
-            var supportedFormats = new List<System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>>();
-            supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MJPEG, VideoCreatorSettings.enFormat.Avi));
-            supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MJPEG, VideoCreatorSettings.enFormat.Mov));
-            supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG4, VideoCreatorSettings.enFormat.Avi));
-            supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG4, VideoCreatorSettings.enFormat.Mov));
-            supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG4, VideoCreatorSettings.enFormat.Mp4));
-            supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.WMV, VideoCreatorSettings.enFormat.Avi));
-            supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.WMV, VideoCreatorSettings.enFormat.Mkv));
+            var supportedCombinations = new List<System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>>();
+            supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MJPEG, VideoCreatorSettings.enFormat.Avi));
+            supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MJPEG, VideoCreatorSettings.enFormat.Mov));
+            supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG4, VideoCreatorSettings.enFormat.Avi));
+            supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG4, VideoCreatorSettings.enFormat.Mov));
+            supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG4, VideoCreatorSettings.enFormat.Mp4));
+            supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.WMV, VideoCreatorSettings.enFormat.Avi));
+            supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.WMV, VideoCreatorSettings.enFormat.Mkv));
             if (!videoAppCompatibleOnly)
             {
-                supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MJPEG, VideoCreatorSettings.enFormat.Mkv));
-                supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG1, VideoCreatorSettings.enFormat.Avi));
-                supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG1, VideoCreatorSettings.enFormat.Mkv));
-                supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG1, VideoCreatorSettings.enFormat.Mp4));
-                supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG1, VideoCreatorSettings.enFormat.Mpeg1));
-                supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.VP9, VideoCreatorSettings.enFormat.Mkv));
-                supportedFormats.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.VP9, VideoCreatorSettings.enFormat.WebM));
+                supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MJPEG, VideoCreatorSettings.enFormat.Mkv));
+                supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG1, VideoCreatorSettings.enFormat.Avi));
+                supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG1, VideoCreatorSettings.enFormat.Mkv));
+                supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG1, VideoCreatorSettings.enFormat.Mp4));
+                supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.MPEG1, VideoCreatorSettings.enFormat.Mpeg1));
+                supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.VP9, VideoCreatorSettings.enFormat.Mkv));
+                supportedCombinations.Add(new System.Tuple<VideoCreatorSettings.enCodec, VideoCreatorSettings.enFormat>(VideoCreatorSettings.enCodec.VP9, VideoCreatorSettings.enFormat.WebM));
             }
-            return supportedFormats;
+            return supportedCombinations;
         }
 
         /// Collection of valid formats and codecs
